@@ -241,10 +241,9 @@ namespace NHibernate.Sidekick.Data.NHibernate
         /// </summary>
         public void Delete(TId id)
         {
+            var entity = GetById(id, false);
             using (var transaction = NHibernateSession.BeginTransaction())
             {
-                // GetById starts its own transaction on the same session while this one is open.
-                var entity = GetById(id, false);
                 NHibernateSession.Delete(entity);
                 transaction.Commit();
             }

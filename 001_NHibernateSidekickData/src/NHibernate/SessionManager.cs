@@ -9,6 +9,9 @@ using Configuration = global::NHibernate.Cfg.Configuration;
 
 namespace NHibernate.Sidekick.Data.NHibernate
 {
+   using Action = System.Action;
+   using Type = System.Type;
+
    /// <summary>
    /// Process-wide singleton that builds the session factory lazily and keeps one session and one
    /// transaction per web request or per logical call context.
@@ -145,7 +148,7 @@ namespace NHibernate.Sidekick.Data.NHibernate
          ContextSession = null;
       }
 
-      private void BeginTransaction() {
+      public void BeginTransaction() {
          ITransaction transaction = ContextTransaction;
          if (transaction == null) {
             transaction = GetSession().BeginTransaction();

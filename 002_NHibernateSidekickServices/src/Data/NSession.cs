@@ -5,6 +5,8 @@ using NHibernate.Sidekick.Data.NHibernate;
 
 namespace NHibernate.Sidekick.Services.Data
 {
+    using Type = System.Type;
+
     /// <summary>
     /// To return SessionManager's Session fast
     /// </summary>

@@ -5,6 +5,8 @@ using FluentNHibernate.Conventions;
 
 namespace NHibernate.Sidekick.Utils.MappingConventions
 {
+    using Type = System.Type;
+
     public class ForeignKeyConvention : FluentNHibernate.Conventions.ForeignKeyConvention
     {
         protected override string GetKeyName(Member property, Type type)

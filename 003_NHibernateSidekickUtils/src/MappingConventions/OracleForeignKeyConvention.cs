@@ -5,6 +5,8 @@ using NHibernate.Sidekick.Utils.Extensions;
 
 namespace NHibernate.Sidekick.Utils.MappingConventions
 {
+    using Type = System.Type;
+
     public class OracleForeignKeyConvention : FluentNHibernate.Conventions.ForeignKeyConvention
     {
         protected override string GetKeyName(Member property, Type type)

@@ -21,9 +21,9 @@ namespace NHibernate.Sidekick.Utils.MappingConventions
         protected override string GetBiDirectionalTableName(IManyToManyCollectionInspector collection,
                                                             IManyToManyCollectionInspector otherSide)
         {
-            // Bidirectional join tables join both entity names, e.g. "Order_Product", before
-            // underscoring and truncation.
-            string tableName = string.Format(CultureInfo.InvariantCulture, "{0}_{1}", collection.EntityType.Name,
+            // Bidirectional join tables join both entity names, e.g. "OrderProduct", which
+            // underscoring makes "Order_Product" before truncation.
+            string tableName = string.Format(CultureInfo.InvariantCulture, "{0}{1}", collection.EntityType.Name,
                                              otherSide.EntityType.Name);
             return OracleConventionSetter.ApplyOracleNamingConventions(tableName);
         }
@@ -31,7 +31,7 @@ namespace NHibernate.Sidekick.Utils.MappingConventions
         protected override string GetUniDirectionalTableName(IManyToManyCollectionInspector collection)
         {
             // Unidirectional join tables use the owning entity and the child type names.
-            string tableName = string.Format(CultureInfo.InvariantCulture, "{0}_{1}", collection.EntityType.Name,
+            string tableName = string.Format(CultureInfo.InvariantCulture, "{0}{1}", collection.EntityType.Name,
                                              collection.ChildType.Name);
             return OracleConventionSetter.ApplyOracleNamingConventions(tableName);
         }
