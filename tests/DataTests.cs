@@ -48,9 +48,9 @@ namespace Sidekick.Tests
         }
 
         [Fact]
-        public void ConfigurationSetUpWorksInAFreshProcessDomain()
+        public void ConfigurationSetUpBuildsTheFactoryInAFreshProcess()
         {
-            Database.InFreshAppDomain(ConfigurationSetUp);
+            Database.InFreshProcess(ConfigurationSetUp);
         }
 
         private static void ConfigurationSetUp()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Diagnostics;
+using System.Reflection;
 using System.Threading;
 using FluentNHibernate.Automapping;
 using FluentNHibernate.Cfg;
@@ -40,7 +41,7 @@ namespace Sidekick.Tests
         /// </summary>
         public static FluentConfiguration Configure(bool createSchema)
         {
-            return Fluently.Configure(new NHibernate.Cfg.Configuration())
+            return Fluently.Configure()
                 .Database(PostgreSQLConfiguration.PostgreSQL83.ConnectionString(ConnectionString))
                 .Cache(cache => cache.UseSecondLevelCache().UseQueryCache().ProviderClass<HashtableCacheProvider>())
                 .Mappings(m => m.AutoMappings.Add(AutoMap.AssemblyOf<Customer>().Where(t => t == typeof(Customer))
@@ -96,21 +97,26 @@ namespace Sidekick.Tests
         }
 
         /// <summary>
-        /// Runs a static method in a fresh AppDomain, where the library builds its session factory anew.
+        /// Runs a static method of the tests in a process of its own, where the library builds its session factory anew
+        /// (a process, since Mono 6.8 was seen to abort when Npgsql loads in a second AppDomain).
         /// </summary>
-        public static void InFreshAppDomain(CrossAppDomainDelegate action)
+        public static void InFreshProcess(Action scenario)
         {
-            var assembly = typeof(Database).Assembly.Location;
-            var setup = new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(assembly), ConfigurationFile = assembly + ".config" };
-            var domain = AppDomain.CreateDomain("fresh", null, setup);
-            try
+            var arguments = string.Format("\"{0}\" {1} {2}", typeof(Database).Assembly.Location, scenario.Method.DeclaringType.FullName, scenario.Method.Name);
+            using (var process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardError = true }))
             {
-                domain.DoCallBack(action);
+                var error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, error);
             }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+        }
+
+        /// <summary>
+        /// The entry point of that process: runs the static method named by type and method name.
+        /// </summary>
+        public static void Main(string[] args)
+        {
+            typeof(Database).Assembly.GetType(args[0]).GetMethod(args[1], BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
         }
     }
 

@@ -30,7 +30,7 @@ namespace Sidekick.Tests
 
         private static FluentConfiguration Configure(IConvention[] conventions, bool createSchema)
         {
-            return Fluently.Configure(new NHibernate.Cfg.Configuration())
+            return Fluently.Configure()
                 .Database(PostgreSQLConfiguration.PostgreSQL83.ConnectionString(Database.ConnectionString))
                 .Mappings(m => m.AutoMappings.Add(AutoMap.AssemblyOf<PurchaseOrder>()
                     .Where(t => t.Namespace == typeof(PurchaseOrder).Namespace).Conventions.Add(conventions)))
@@ -86,7 +86,7 @@ namespace Sidekick.Tests
             Assert.Equal("CatalogueProduct_PurchaseOrder", products.CollectionTable.Name);
             Assert.Equal("Id_PurchaseOrder", KeyColumns(products));
 
-            Database.InFreshAppDomain(SaveAndLoadWithPlainSet);
+            Database.InFreshProcess(SaveAndLoadWithPlainSet);
         }
 
         [Fact]
@@ -111,7 +111,7 @@ namespace Sidekick.Tests
             Assert.Equal("date", Column(order, "OrderedOn").SqlType);
             Assert.Null(Column(order, "ShippedOn").SqlType);
 
-            Database.InFreshAppDomain(SaveAndLoadWithOracleSet);
+            Database.InFreshProcess(SaveAndLoadWithOracleSet);
         }
 
         private static void SaveAndLoadWithPlainSet()
