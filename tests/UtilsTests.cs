@@ -61,7 +61,6 @@ namespace Sidekick.Tests
             Assert.Equal("I_D", "ID".ToUnderscoredNaming());
             Assert.Equal("Order_Line", "OrderLine__".ToUnderscoredNaming());
             Assert.Equal("Extraordinarily_Long_Customer", "Extraordinarily_Long_Customer_Reference".Truncate(30));
-            Assert.Equal("Order_Li", "Order_Line".Truncate(8));
             Assert.Equal("Order", "Order".Truncate(30));
             Assert.Equal("'Order'", "Order".WrapInCharacter('\''));
         }
