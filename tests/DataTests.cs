@@ -9,6 +9,7 @@ using NHibernate.Sidekick.Services;
 using NHibernate.Sidekick.Services.Data;
 using NHibernate.Sidekick.Services.Interfaces;
 using NHibernate.Validator.Exceptions;
+using Npgsql;
 using Xunit;
 
 namespace Sidekick.Tests
@@ -72,6 +73,9 @@ namespace Sidekick.Tests
             ISession other = null;
             Database.OnNewThread(() => other = NSession.Session);
             Assert.NotSame(session, other);
+            SessionManager.CloseSession();
+            Assert.False(session.IsOpen);
+            Assert.NotSame(session, NSession.Session);
 
             var request = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
             try
@@ -109,6 +113,16 @@ namespace Sidekick.Tests
             Assert.Equal(new[] { "Bob", "Cid" }, service.GetByCriteria(null, null, c => c.Name != "Ann", c => c.Id <= cid.Id).Select(c => c.Name).OrderBy(n => n));
             Assert.Equal(ann.Id, service.GetUniqueByExpression(c => c.Name == "Ann").Id);
             Assert.Null(service.GetUniqueByExpression(true, c => c.Name == "Dee"));
+
+            // An upgrade lock holds the row until the context transaction ends, also when taken again after a commit.
+            Action rename = () => Database.Sql("SET lock_timeout = 200; UPDATE \"Customer\" SET name = @p0 WHERE id = @p1", "Cy", cid.Id);
+            for (var i = 0; i < 2; i++)
+            {
+                service.GetById(cid.Id, true);
+                Assert.Throws<PostgresException>(rename);
+                service.CommitChanges();
+            }
+            rename();
         }
 
         [Fact]
@@ -141,6 +155,7 @@ namespace Sidekick.Tests
             service.Delete(ann);
             NSession.Session.Clear();
             service.Delete(bob.Id);
+            service.Delete(bob.Id); // now a missing id: nothing to delete
             Assert.Equal("Cid", Database.Names());
 
             cid = service.GetById(cid.Id);
@@ -219,6 +234,7 @@ namespace Sidekick.Tests
             Assert.False(new Customer { Id = 7 }.Equals(new Tag { Id = 7 }));
             // 1 and 2^32 differ, but Int64 gives them the same hash.
             Assert.Equal(new Tag { Id = 1 }, new Tag { Id = 1L << 32 });
+            Assert.NotEqual(new Label { Id = "a" }, new Label());
         }
 
         [Fact]

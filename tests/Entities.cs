@@ -27,6 +27,13 @@ namespace Sidekick.Tests
     public class Tag : DomainObject<Tag, long>
     {
     }
+
+    /// <summary>
+    /// Not mapped: a string identifier, null until one is given.
+    /// </summary>
+    public class Label : DomainObject<Label, string>
+    {
+    }
 }
 
 namespace Sidekick.Tests.Conventions

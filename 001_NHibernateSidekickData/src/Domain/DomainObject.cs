@@ -21,8 +21,8 @@ namespace NHibernate.Sidekick.Data.Domain
 
         public override int GetHashCode() {
             int retVal = 0;
-            // Throws NullReferenceException when TId is a reference type and Id is null.
-            retVal ^= Id.GetHashCode();
+            // A null Id (a reference-type Id not yet given) hashes as 0.
+            retVal ^= Id == null ? 0 : Id.GetHashCode();
             return retVal;
          }
     }

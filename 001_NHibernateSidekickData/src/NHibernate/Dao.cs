@@ -82,20 +82,18 @@ namespace NHibernate.Sidekick.Data.NHibernate
         }
         /// <summary>
         /// With shouldLock, LockMode.Upgrade asks the database for a row lock that lasts as long as
-        /// the transaction.
+        /// the context transaction: until CommitChanges, RollBackChanges or the next write ends it.
         /// </summary>
         public T GetById(TId id, bool shouldLock)
         {
+            if (shouldLock)
+            {
+                SessionManager.Instance.BeginTransaction();
+                return (T)NHibernateSession.Get(PersitentType, id, LockMode.Upgrade);
+            }
             using (var transaction = NHibernateSession.BeginTransaction())
             {
-                T retVal;
-                if (shouldLock)
-                    retVal = (T)NHibernateSession.Get(PersitentType, id, LockMode.Upgrade);
-                else
-                    retVal = (T)NHibernateSession.Get(PersitentType, id);
-
-                // Committing here ends the transaction, so a row lock taken by an upgrade lock is
-                // released before the entity is returned.
+                var retVal = (T)NHibernateSession.Get(PersitentType, id);
                 transaction.Commit();
                 return retVal;
             }
@@ -237,11 +235,14 @@ namespace NHibernate.Sidekick.Data.NHibernate
         }
 
         /// <summary>
-        /// The entity is loaded first so that Delete receives a persistent instance.
+        /// The entity is loaded first so that Delete receives a persistent instance; a missing row
+        /// leaves nothing to delete.
         /// </summary>
         public void Delete(TId id)
         {
             var entity = GetById(id, false);
+            if (entity == null)
+                return;
             using (var transaction = NHibernateSession.BeginTransaction())
             {
                 NHibernateSession.Delete(entity);

@@ -105,8 +105,13 @@ namespace NHibernate.Sidekick.Data.NHibernate
       public ISession GetSession(IInterceptor interceptor, bool hasInterceptor) {
 
          ISession session = ContextSession;   
-         // Builds the factory on the first call from whichever configuration was registered last.
-         if (!_isInstantiated) InitSessionFactory();
+         // Builds the factory on the first call from whichever configuration was registered last;
+         // the lock lets only one thread build it.
+         if (!_isInstantiated) {
+            lock (NHibernateConfigurator) {
+               if (!_isInstantiated) InitSessionFactory();
+            }
+         }
          
          // Reuses the context session, so every call in a request or thread shares one session.
          if (session == null) {
@@ -138,7 +143,7 @@ namespace NHibernate.Sidekick.Data.NHibernate
       /// Flushes before closing so that pending changes are written, then clears the slot so the
       /// next GetSession opens a new session.
       /// </summary>
-      private static void CloseSession() {
+      public static void CloseSession() {
          ISession session = ContextSession;
          if (session != null && session.IsOpen) {
             session.Flush();
@@ -150,7 +155,7 @@ namespace NHibernate.Sidekick.Data.NHibernate
 
       public void BeginTransaction() {
          ITransaction transaction = ContextTransaction;
-         if (transaction == null) {
+         if (!HasOpenTransaction()) {
             transaction = GetSession().BeginTransaction();
             ContextTransaction = transaction;
          }
