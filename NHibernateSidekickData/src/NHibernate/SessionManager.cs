@@ -115,7 +115,7 @@ namespace NHibernate.Sidekick.Data.NHibernate
          
          // Reuses the context session, so every call in a request or thread shares one session.
          if (session == null) {
-            session = interceptor != null ? Instance.SessionFactory.OpenSession(interceptor) : Instance.SessionFactory.OpenSession();
+            session = interceptor != null ? Instance.SessionFactory.WithOptions().Interceptor(interceptor).OpenSession() : Instance.SessionFactory.OpenSession();
             ContextSession = session;
          }
          
@@ -154,10 +154,8 @@ namespace NHibernate.Sidekick.Data.NHibernate
       }
 
       public void BeginTransaction() {
-         ITransaction transaction = ContextTransaction;
          if (!HasOpenTransaction()) {
-            transaction = GetSession().BeginTransaction();
-            ContextTransaction = transaction;
+            ContextTransaction = GetSession().BeginTransaction();
          }
       }
 
