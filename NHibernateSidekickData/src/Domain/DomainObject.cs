@@ -20,10 +20,8 @@ namespace NHibernate.Sidekick.Data.Domain
         }
 
         public override int GetHashCode() {
-            int retVal = 0;
             // A null Id (a reference-type Id not yet given) hashes as 0.
-            retVal ^= Id == null ? 0 : Id.GetHashCode();
-            return retVal;
+            return Id == null ? 0 : Id.GetHashCode();
          }
     }
 }
