@@ -4,7 +4,7 @@ using FluentNHibernate.Conventions.Instances;
 
 namespace NHibernate.Sidekick.Utils.MappingConventions
 {
-    public class OracleDateTimeTypeConvention : IPropertyConvention, IConvention<IPropertyInspector, IPropertyInstance>
+    public class OracleDateTimeTypeConvention : IPropertyConvention
     {
         public void Apply(IPropertyInstance instance)
         {
