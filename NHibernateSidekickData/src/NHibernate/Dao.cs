@@ -294,8 +294,8 @@ namespace NHibernate.Sidekick.Data.NHibernate
         /// </summary>
         public void Refresh(IEnumerable<T> enumerable)
         {
-            foreach (var iEnum in enumerable) {
-                Refresh(iEnum);
+            foreach (var entity in enumerable) {
+                Refresh(entity);
             }
         }
         #endregion
